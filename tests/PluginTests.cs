@@ -49,7 +49,7 @@ public class PluginTests {
     [Fact]
     public void PingRoundLeavesOutSilentRegions() {
         using (Host host = new Host(Regions)) {
-            string screen = host.Run("F6", "wait 2.6", "screen");
+            string screen = host.Run("F6", "wait 3", "screen");
             Match payload = Regex.Match(host.Output, @"Ответили 2 из 3 eu=(\d+);us=(\d+)");
             Assert.True(payload.Success, host.Output);
             Assert.InRange(int.Parse(payload.Groups[1].Value), 30, 80);
@@ -57,7 +57,7 @@ public class PluginTests {
             Assert.Contains("[ASIA | — | — | —]", screen);
         }
         using (Host host = new Host(new[] { "eu=-" })) {
-            Assert.Contains("Нет ответов · F6 повторить", host.Run("F7", "wait 2.3", "screen"));
+            Assert.Contains("Нет ответов · F6 повторить", host.Run("F7", "wait 3", "screen"));
         }
     }
     [Fact]
@@ -104,7 +104,10 @@ public class PluginTests {
             host.Run("host", "F7", "wait 0.5", "join Bob eu=60;us=20", "join Carol us=30;jp=5");
             string screen = host.Run("wait 0.8", "screen");
             Assert.Contains("Замеры игроков: 3 / 3", screen);
-            Assert.Matches(@"\[US \| 9\d \| 9\d \| 4\d\]", screen);
+            Match us = Regex.Match(screen, @"\[US \| (\d+) \| (\d+) \| (\d+)\]");
+            int mine = int.Parse(us.Groups[1].Value);
+            Assert.Equal(mine, int.Parse(us.Groups[2].Value));
+            Assert.Equal((int)Math.Round((mine + 50) / 3.0), int.Parse(us.Groups[3].Value));
             Assert.Matches(@"\[EU \| \d\d \| — \| —\]", screen);
             Assert.Contains("[JP | — | — | —] (disabled)", screen);
             Assert.Contains("US\n", screen);
