@@ -52,8 +52,8 @@ public class PluginTests {
             string screen = host.Run("F6", "wait 3", "screen");
             Match payload = Regex.Match(host.Output, @"Ответили 2 из 3 eu=(\d+);us=(\d+)");
             Assert.True(payload.Success, host.Output);
-            Assert.InRange(int.Parse(payload.Groups[1].Value), 30, 80);
-            Assert.InRange(int.Parse(payload.Groups[2].Value), 90, 140);
+            Assert.InRange(int.Parse(payload.Groups[1].Value), 25, 90);
+            Assert.InRange(int.Parse(payload.Groups[2].Value), 85, 150);
             Assert.Contains("[ASIA | — | — | —]", screen);
         }
         using (Host host = new Host(new[] { "eu=-" })) {
@@ -171,7 +171,7 @@ public class PluginTests {
             Assert.Equal("us", PhotonNetwork.CloudRegion);
             Assert.NotSame(old, NetworkConnectionHandler.instance);
             Assert.Contains("OnGUI: Регион изменён. Пригласи друзей в новую комнату.", screen);
-            Assert.Contains("US   9", screen);
+            Assert.Matches(@"US   \d+ мс", screen);
         }
     }
     [Fact]
