@@ -144,7 +144,7 @@ namespace Ixderix.Mods {
             // The two buttons sit side by side: refresh covers 18 to 224 from the right edge and
             // regions covers 232 to 394. The summary below spans the same 376 units.
             ActionButton("Регионы   F7", 232, 162, Mint, Navy, Toggle);
-            measure = ActionButton("Обновить пинг   F6", 18, 206, new Color(.12f, .25f, .37f), Color.white, Refresh);
+            measure = ActionButton("Обновить пинг   F6", 18, 206, Slate, Color.white, Refresh);
             summary = Caption(Box(toolbar.transform, "Connection", 18, 68, 376, 32), "", 17, Color.white);
             summary.alignment = TextAnchor.MiddleRight;
         }
@@ -195,12 +195,12 @@ namespace Ixderix.Mods {
             if (working || lookup != null) return;
             LoadBalancingClient client = PhotonNetwork.NetworkingClient;
             if (client == null) return;
-            RegionHandler active = client.RegionHandler;
+            RegionHandler regionHandler = client.RegionHandler;
             // The main client's region list is reused when it has one. If Photon is still pinging,
             // the request is skipped for now and retried later by Update.
-            if (active != null && active.EnabledRegions != null && active.EnabledRegions.Count > 0) {
-                if (active.IsPinging) { status = "Photon выбирает регион…"; return; }
-                Begin(active.EnabledRegions);
+            if (regionHandler != null && regionHandler.EnabledRegions != null && regionHandler.EnabledRegions.Count > 0) {
+                if (regionHandler.IsPinging) { status = "Photon выбирает регион…"; return; }
+                Begin(regionHandler.EnabledRegions);
                 return;
             }
             string appId = client.AppId;
