@@ -52,9 +52,9 @@ namespace Ixderix.Mods {
             hooks.Patch(AccessTools.Method(handler, "DoActionWhenConnected"), prefix: new HarmonyMethod(typeof(RegionSelector), "TrackConnection"));
             // A prefix with a ref parameter, so RouteHost can replace the AppSettings argument
             // before Photon reads it.
-            hooks.Patch(AccessTools.Method(typeof(Photon.Pun.PhotonNetwork), "ConnectUsingSettings", new[] { typeof(AppSettings), typeof(bool) }), new HarmonyMethod(typeof(RegionSelector), "RouteHost"));
+            hooks.Patch(AccessTools.Method(typeof(PhotonNetwork), "ConnectUsingSettings", new[] { typeof(AppSettings), typeof(bool) }), new HarmonyMethod(typeof(RegionSelector), "RouteHost"));
         }
-        static void TrackConnection(System.Action action) {
+        static void TrackConnection(Action action) {
             if (!active) return;
             // Only a delegate whose method name begins with "<HostPrivate" counts as a
             // private-host request; a null action clears the window.
@@ -99,10 +99,10 @@ namespace Ixderix.Mods {
         /// </summary>
         Button Control(Transform parent, string title, float right, float top, float w, float h, UnityEngine.Events.UnityAction click) {
             RectTransform rect = Box(parent, title, right, top, w, h);
-            Image mat = rect.gameObject.AddComponent<Image>();
-            mat.color = Slate;
+            Image image = rect.gameObject.AddComponent<Image>();
+            image.color = Slate;
             Button control = rect.gameObject.AddComponent<Button>();
-            control.targetGraphic = mat;
+            control.targetGraphic = image;
             control.navigation = new Navigation { mode = Navigation.Mode.None };
             ColorBlock colors = control.colors;
             colors.normalColor = new Color(.78f, .81f, .86f);
