@@ -1,17 +1,17 @@
 /*
- * Turns each player's raw report into a region-to-count map, then merges all maps into one Row per
+ * Turns each player's raw report into a region-to-ping map, then merges all maps into one Row per
  * region and sorts them. Best builds on Rank, and Rank calls Parse on each report, so every report
  * passes the same filters before it is counted.
  */
 using System.Collections.Generic;
 
-// Score logic: parsing a player's region score report and ranking the
+// Ping logic: parsing a player's region ping report and ranking the
 // regions across the team.
 public static class RegionScores
 {
-    // Parses a region's score report, "CODE=COUNT;CODE=COUNT", into
-    // code -> count. Throws away anything a player could have set by hand:
-    // oversize reports, non-region codes, non-numeric or out-of-range counts.
+    // Parses a player's ping report, "code=ms;code=ms", into
+    // code -> ms. Throws away anything a player could have set by hand:
+    // oversize reports, non-region codes, non-numeric or out-of-range pings.
     public static Dictionary<string, int> Parse(string report)
     {
         var result = new Dictionary<string, int>();
@@ -28,7 +28,7 @@ public static class RegionScores
             if (parts.Length != 2 || parts[0].Length < 1 || parts[0].Length > 20)
                 continue;
 
-            if (!int.TryParse(parts[1], out int count) || count < 1 || count > 9999)
+            if (!int.TryParse(parts[1], out int ping) || ping < 1 || ping > 9999)
                 continue;
 
             bool safe = true;
@@ -39,7 +39,7 @@ public static class RegionScores
                     safe = false;
             }
             if (safe)
-                result[parts[0]] = count; // duplicates: last one wins
+                result[parts[0]] = ping; // duplicates: last one wins
         }
         return result;
     }
@@ -56,20 +56,20 @@ public static class RegionScores
     }
 
     // Combines every player's parsed report per region (reports with no
-    // scores are skipped). Ranked by most players who scored there, then by
-    // the lower single highest score, then the lower sum, then the code.
-    // participants is how many players reported scores at all.
+    // pings are skipped). Ranked by most players who measured there, then by
+    // the lower single highest ping, then the lower sum, then the code.
+    // participants is how many players reported pings at all.
     public static List<Row> Rank(string[] reports, out int participants)
     {
         participants = 0;
         var rows = new Dictionary<string, Row>();
         foreach (string report in reports)
         {
-            Dictionary<string, int> scores = Parse(report);
-            if (scores.Count == 0)
+            Dictionary<string, int> pings = Parse(report);
+            if (pings.Count == 0)
                 continue;
             participants++;
-            foreach (var kv in scores)
+            foreach (var kv in pings)
             {
                 if (!rows.TryGetValue(kv.Key, out Row row))
                     rows[kv.Key] = row = new Row { Code = kv.Key };
@@ -88,7 +88,7 @@ public static class RegionScores
         return ranked;
     }
 
-    // The team-wide code (every participating player scored there), else
+    // The team-wide code (every participating player measured there), else
     // empty.
     public static string Best(string[] reports)
     {
