@@ -165,7 +165,7 @@ public class RegionSelector : BaseUnityPlugin
         if (!visible) return;
         bool active = working || lookup != null;
         measure.interactable = !active;
-        string line = (current + "    /    " + (active ? "Замеряем пинг…" : "Рекомендуем   " + best));
+        string line = current + "    /    " + (active ? "Замеряем пинг…" : "Рекомендуем   " + best);
         if (summary.text != line) summary.text = line;
     }
     void Awake()
@@ -189,11 +189,11 @@ public class RegionSelector : BaseUnityPlugin
         if (working || lookup != null) return;
         LoadBalancingClient client = PhotonNetwork.NetworkingClient;
         if (client == null) return;
-        RegionHandler handler = client.RegionHandler;
-        if (handler != null && handler.EnabledRegions != null && handler.EnabledRegions.Count > 0)
+        RegionHandler regionHandler = client.RegionHandler;
+        if (regionHandler != null && regionHandler.EnabledRegions != null && regionHandler.EnabledRegions.Count > 0)
         {
-            if (handler.IsPinging) { status = "Photon выбирает регион…"; return; }
-            Begin(handler.EnabledRegions); return;
+            if (regionHandler.IsPinging) { status = "Photon выбирает регион…"; return; }
+            Begin(regionHandler.EnabledRegions); return;
         }
         string app = client.AppId;
         if (string.IsNullOrEmpty(app) && PhotonNetwork.PhotonServerSettings) app = PhotonNetwork.PhotonServerSettings.AppSettings.AppIdRealtime;
@@ -262,8 +262,8 @@ public class RegionSelector : BaseUnityPlugin
         {
             // Service must run every frame to pump the lookup client. Once the region list
             // arrives, the lookup is dropped and pinging starts on that list.
-            lookup.Service(); RegionHandler handler = lookup.RegionHandler;
-            if (handler != null && handler.EnabledRegions != null && handler.EnabledRegions.Count > 0) { StopLookup(); Begin(handler.EnabledRegions); }
+            lookup.Service(); RegionHandler regionHandler = lookup.RegionHandler;
+            if (regionHandler != null && regionHandler.EnabledRegions != null && regionHandler.EnabledRegions.Count > 0) { StopLookup(); Begin(regionHandler.EnabledRegions); }
             else if (now > deadline) StopLookup();
         }
         else if (working)
